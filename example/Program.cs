@@ -1,0 +1,2 @@
+namespace VeinControl.Example;
+internal static class Program { private static void Main() { } }

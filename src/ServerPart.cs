@@ -1,0 +1,6 @@
+namespace VeinControl;
+
+internal static class ServerPart
+{
+    internal static void Load() { }
+}

@@ -1,0 +1,8 @@
+using HarmonyLib;
+
+namespace VeinControl;
+
+[HarmonyPatch]
+internal static class ServerPatches
+{
+}

@@ -24,7 +24,7 @@ namespace VeinControl.Example;
 /// </summary>
 public sealed class Scene : IDisposable
 {
-    public static readonly PrefabGUID FeedAbility = new(-1000), PickUpAbility = new(-2000), MountAbility = new(-3000);
+    public static readonly PrefabGUID FeedAbility = new(-1000), PickUpAbility = new(-2000);
     public const SyncedButtonInputAction Interact = (SyncedButtonInputAction)1, Primary = (SyncedButtonInputAction)2,
         Interrupt = (SyncedButtonInputAction)4096;
 
@@ -43,7 +43,6 @@ public sealed class Scene : IDisposable
         var prefabs = World.GetOrCreateSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
         prefabs.Add(FeedAbility, Em.CreateEntity(ComponentType.ReadOnly<FeedAbilityTag>()), "AB_Feed_Ability");
         prefabs.Add(PickUpAbility, Em.CreateEntity(), "AB_PickUp");
-        prefabs.Add(MountAbility, Em.CreateEntity(), "AB_Mount");
         World.GetOrCreateSystemManaged<InteractSystem>();
         if (server)
         {
@@ -85,12 +84,12 @@ public sealed class Scene : IDisposable
         return e;
     }
 
-    /// <summary>A wounded enemy at x, which can be fed on; a V Blood or a mount on request.</summary>
+    /// <summary>A wounded unit at x, which can be fed on: an enemy, a V Blood or a slain mount.</summary>
     public Entity Wounded(string name, float x, bool vblood = false, bool mount = false)
     {
         var e = Unit(name, x);
         Em.AddComponentData(e, new BloodConsumeSource { CanBeConsumed = true });
-        Em.AddBuffer<InteractAbilityBuffer>(e).Add(new InteractAbilityBuffer { Ability = mount ? MountAbility : FeedAbility });
+        Em.AddBuffer<InteractAbilityBuffer>(e).Add(new InteractAbilityBuffer { Ability = FeedAbility });
         if (vblood) Em.AddComponentData(e, new VBloodConsumeSource());
         if (mount) Em.AddComponentData(e, new Mountable());
         return e;
@@ -107,7 +106,7 @@ public sealed class Scene : IDisposable
     public Entity Unit(string name, float x)
     {
         var e = Em.CreateEntity();
-        var guid = new PrefabGUID(name.GetHashCode());
+        var guid = new PrefabGUID(name.Aggregate(17, (h, c) => h * 31 + c));
         Em.AddComponentData(e, guid);
         Em.AddComponentData(e, new LocalToWorld { Value = new float4x4 { c3 = new float4(x, 0f, 0f, 1f) } });
         System<PrefabCollectionSystem>()._PrefabLookupMap.Add(guid, e, name);
@@ -160,11 +159,11 @@ public sealed class Scene : IDisposable
         return user;
     }
 
-    /// <summary>One frame of the game, at 60 frames a second; the keys pressed go down in it.</summary>
+    /// <summary>One frame of the game, at 60 frames a second; the keys given go down in it.</summary>
     public void Frame(params KeyCode[] press)
     {
-        Time.Advance(1f / 60f);
         foreach (var key in press) Input.Press(key);
+        Time.Advance(1f / 60f);
         System<InteractSystem>().Update();
         foreach (var sys in new SystemBase[]
                  {

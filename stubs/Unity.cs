@@ -41,23 +41,21 @@ namespace UnityEngine
             frameCount++;
             time += seconds;
             unscaledTime += seconds;
-            Input.NextFrame();
         }
     }
 
-    /// <summary>The keys the host holds; a press counts as down in the frame it is made.</summary>
+    /// <summary>The keys the host holds; a key pressed or let go between frames counts in the next one.</summary>
     public static class Input
     {
-        private static readonly HashSet<KeyCode> Held = new(), Down = new(), Up = new();
+        private static readonly HashSet<KeyCode> Held = new();
+        private static readonly Dictionary<KeyCode, int> DownFrame = new(), UpFrame = new();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => DownFrame.TryGetValue(key, out var f) && f == Time.frameCount;
+        public static bool GetKeyUp(KeyCode key) => UpFrame.TryGetValue(key, out var f) && f == Time.frameCount;
 
-        public static void Press(KeyCode key) { if (Held.Add(key)) Down.Add(key); }
-        public static void Release(KeyCode key) { if (Held.Remove(key)) Up.Add(key); }
-
-        internal static void NextFrame() { Down.Clear(); Up.Clear(); }
+        public static void Press(KeyCode key) { if (Held.Add(key)) DownFrame[key] = Time.frameCount + 1; }
+        public static void Release(KeyCode key) { if (Held.Remove(key)) UpFrame[key] = Time.frameCount + 1; }
     }
 
     public enum KeyCode

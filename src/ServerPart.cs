@@ -195,7 +195,7 @@ internal static class ServerPart
                 // A minion's hit is owned by the minion, which is owned by the character.
                 if (!InWindow(owner, victim, now) && !InWindow(Util.OwnerOf(em, owner), victim, now)) continue;
 
-                DestroyUtility.Destroy(em, e);
+                em.DestroyEntity(e);
                 VeinControlPlugin.Log.LogInfo(
                     $"Hit held back: {Util.Describe(sys.World, em, owner)} on spared {Util.Describe(sys.World, em, hit.Target)}.");
             }

@@ -195,6 +195,28 @@ public sealed class ClientTests : IDisposable
     }
 
     [Fact]
+    public void FeedKeyWithAModifierBitesOnlyWithIt()
+    {
+        Start("[2. Separate Feed Key]\nFeedKeyModifier = Shift\n");
+        Assert.Equal(SyncedButtonInputAction.None, Frame(KeyCode.F2).InputsDown);
+        Input.Release(KeyCode.F2);
+        Assert.Equal(Interact, Frame(KeyCode.LeftShift, KeyCode.F2).InputsDown);
+    }
+
+    [Fact]
+    public void PromptShowsTheGamesIconForTheFeedKeyWithTheModifierBeside()
+    {
+        Start("[2. Separate Feed Key]\nFeedKey = G\nFeedKeyModifier = Control\n");
+        var icon = new Sprite { name = "Key_G" };
+        _scene.System<GameplayInputSystem>()._InputActionSystem.SetControl("<Keyboard>/g", "G", icon);
+        var hud = _scene.System<InteractHUDSystem>()._InteractHUD;
+        Frame();
+        Frame();
+        Assert.Same(icon, hud.InteractKeyImage.sprite);
+        Assert.Equal("<color=#FFFFFF>Ctrl +</color>", hud.InteractKeyText.Text.text);
+    }
+
+    [Fact]
     public void SettingsGoToTheServerAfterItsGreetingAndAgainWhenChanged()
     {
         Start();

@@ -80,6 +80,49 @@ internal static class Program
 
     private static void Server()
     {
+        using var scene = new Scene(server: true);
+        var em = scene.Em;
+        var me = scene.Character(0f);
+        var thug = scene.Wounded("CHAR_Bandit_Thug", 1.5f);
+
+        void Input(string what, SyncedButtonInputAction down)
+        {
+            Console.WriteLine($"-- the client sends {what}: down {Names(down)}");
+            em.SetComponentData(me, new EntityInput { State = new SyncedInputState { InputsDown = down, InputsPressed = down } });
+            scene.Frame();
+            var s = em.GetComponentData<EntityInput>(me).State;
+            Console.WriteLine($"   gameplay reads: down {Names(s.InputsDown)}, pressed {Names(s.InputsPressed)}");
+        }
+
+        Console.WriteLine("-- a user connects");
+        var user = scene.Connect(me, 76561198000000001);
+        foreach (var (_, text) in ServerChatUtils.Sent) Console.WriteLine($"   chat sent to the client: '{text}'");
+        scene.Chat(Protocol.Marker + "set 1 1 1 1.5", user, me);
+        scene.Chat("hello", user, me);
+        Console.WriteLine("-- the client sends its settings and a chat line");
+        scene.Frame();
+        Console.WriteLine($"   chat shows: {string.Join(", ", scene.System<ChatMessageSystem>().Shown.Select(t => $"'{t}'"))}");
+
+        Input("Interact on the wounded enemy", Scene.Interact);
+        Input("its feed key bite", Scene.Interact | Protocol.BiteMarker);
+        var bite = scene.Bite(me, thug);
+        Input("Interrupt during the bite", Scene.Interrupt);
+        Console.WriteLine($"   siphon buff {(em.Exists(bite) ? "still there" : "destroyed")}, victim {(em.Exists(thug) ? "alive" : "gone")}");
+
+        var weapon = scene.Unit("AB_Vampire_Sword_Primary", 0f);
+        em.AddComponentData(weapon, new EntityOwner { Owner = me });
+        var stranger = scene.Unit("AB_Bandit_Crossbow", 5f);
+        void Hit(Entity source) => em.AddComponentData(em.CreateEntity(), new DealDamageEvent { Target = thug, SpellSource = source });
+        Console.WriteLine("-- the sparing player's swing and another's bolt hit the spared target");
+        Hit(weapon);
+        Hit(stranger);
+        scene.Frame();
+        for (int i = 0; i < 120; i++) scene.Frame();
+        Console.WriteLine("-- two seconds later, the same swing");
+        Hit(weapon);
+        scene.Frame();
+        foreach (var hit in scene.System<DealDamageSystem>().Dealt)
+            Console.WriteLine($"   damage dealt by {Util.Describe(scene.World, em, hit.SpellSource)}");
     }
 
     private static string Names(SyncedButtonInputAction set)

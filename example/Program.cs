@@ -85,7 +85,7 @@ internal static class Program
         var me = scene.Character(0f);
         var thug = scene.Wounded("CHAR_Bandit_Thug", 1.5f);
 
-        void Input(string what, SyncedButtonInputAction down)
+        void Send(string what, SyncedButtonInputAction down)
         {
             Console.WriteLine($"-- the client sends {what}: down {Names(down)}");
             em.SetComponentData(me, new EntityInput { State = new SyncedInputState { InputsDown = down, InputsPressed = down } });
@@ -103,10 +103,10 @@ internal static class Program
         scene.Frame();
         Console.WriteLine($"   chat shows: {string.Join(", ", scene.System<ChatMessageSystem>().Shown.Select(t => $"'{t}'"))}");
 
-        Input("Interact on the wounded enemy", Scene.Interact);
-        Input("its feed key bite", Scene.Interact | Protocol.BiteMarker);
+        Send("Interact on the wounded enemy", Scene.Interact);
+        Send("its feed key bite", Scene.Interact | Protocol.BiteMarker);
         var bite = scene.Bite(me, thug);
-        Input("Interrupt during the bite", Scene.Interrupt);
+        Send("Interrupt during the bite", Scene.Interrupt);
         Console.WriteLine($"   siphon buff {(em.Exists(bite) ? "still there" : "destroyed")}, victim {(em.Exists(thug) ? "alive" : "gone")}");
 
         var weapon = scene.Unit("AB_Vampire_Sword_Primary", 0f);

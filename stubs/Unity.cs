@@ -3,7 +3,6 @@
 // that the host advances and presses, and HUD objects that hold their values.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text.RegularExpressions;
 using Il2CppInterop.Runtime;
 

@@ -68,12 +68,15 @@ public sealed class ClientTests : IDisposable
     {
         Start("[2. Separate Feed Key]\nAllowInteractFallThrough = false\n");
         _scene.Item("BloodOrb", 2.5f);
-        var s = Frame(KeyCode.F);
-        for (int i = 0; i < 3; i++) s = Frame();
+        var down = DownOver(2, KeyCode.F);
+        // Without fall-through the press stays held back even once the target has moved on.
+        _scene.Em.DestroyEntity(_thug);
+        var s = Frame();
         Input.Release(KeyCode.F);
         var up = Frame().InputsUp;
-        Assert.Equal(default, (s.InputsDown, s.InputsPressed, up));
-        Assert.Equal(_thug, Target);
+        Assert.Equal(default, (down, s.InputsDown, s.InputsPressed, up));
+        // Once let go, Interact on the object is the game's own again.
+        Assert.Equal(Interact, Frame(KeyCode.F).InputsDown);
     }
 
     [Theory]
@@ -86,9 +89,9 @@ public sealed class ClientTests : IDisposable
         Assert.Equal(SyncedButtonInputAction.None, Frame(KeyCode.F).InputsDown);
         var s = Frame();
         Assert.Equal(strict ? default : (Interact, Interact), (s.InputsDown, s.InputsPressed));
+        // The mask lasts while Interact is held, and is lifted MaskTailFrames after the release.
+        for (int i = 0; i < 25; i++) Frame();
         Assert.Equal(strict ? _thug : orb, Target);
-
-        // The mask is lifted MaskTailFrames after the release, and the enemy is the target again.
         Input.Release(KeyCode.F);
         for (int i = 0; i < 22; i++) Frame();
         Assert.Equal(_thug, Target);

@@ -34,7 +34,7 @@ public sealed class Scene : IDisposable
 
     public Scene(bool server, string config = null)
     {
-        UnityEngine.Application.productName = server ? "VRisingServer" : "VRising";
+        UnityEngine.Application.productName = server ? "VRisingServer" : "GameClient";
         Paths.ConfigPath = Directory.CreateTempSubdirectory("VeinControl").FullName;
         ConfigFile = Path.Combine(Paths.ConfigPath, VeinControlPlugin.PluginGUID + ".cfg");
         if (config != null) File.WriteAllText(ConfigFile, config);

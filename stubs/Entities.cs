@@ -27,7 +27,7 @@ namespace Unity.Entities
         private readonly List<T> _items;
         internal DynamicBuffer(List<T> items) => _items = items;
         public int Length => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         public void Add(T item) => _items.Add(item);
     }
 
@@ -125,7 +125,7 @@ namespace Unity.Entities
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T>
     {

@@ -162,19 +162,15 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Button }
 
     /// <summary>An input action bound to one control path.</summary>
     public class InputAction : IDisposable
     {
         public InputAction(string name, InputActionType type, string binding, string interactions,
             string processors, string expectedControlType)
-        {
-            this.name = name;
-            this.binding = binding;
-        }
+            => this.binding = binding;
 
-        public string name { get; }
         public string binding { get; }
         public void Dispose() { }
     }

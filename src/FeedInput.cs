@@ -56,7 +56,8 @@ internal static partial class FeedInput
             else
             {
                 edit.Remove |= Util.Interact;
-                if (fallThrough && separated)
+                // Here fall-through means the target is still separated: hide it once more.
+                if (fallThrough)
                     FeedMask.Activate(world, em, local, now + MaskTailFrames, vbloodNeedsFeedKey);
             }
         }

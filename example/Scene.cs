@@ -164,10 +164,9 @@ public sealed class Scene : IDisposable
     {
         foreach (var key in press) Input.Press(key);
         Time.Advance(1f / 60f);
-        System<InteractSystem>().Update();
         foreach (var sys in new SystemBase[]
                  {
-                     System<GameplayInputSystem>(), System<InteractHUDSystem>(), System<FeedInteractionProgressSystem>(),
+                     System<InteractSystem>(), System<GameplayInputSystem>(), System<InteractHUDSystem>(), System<FeedInteractionProgressSystem>(),
                      System<ClientChatSystem>(), System<ChatMessageSystem>(), System<UpdateEntityInput_Server>(), System<DealDamageSystem>(),
                  })
             sys?.Update();

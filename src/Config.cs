@@ -91,7 +91,7 @@ internal static class VeinControlConfig
             "On: [LMB] Abort also spares the target (needs VeinControl on the server). " +
             "Note: your character still swings right after the bite stops. SpareGraceSeconds (below) makes sure that swing does no damage.");
         // The entry is limited to 0..5. The server may lower the value it applies even further.
-        SpareGraceSeconds = cfg.Bind(SectionCancel, "SpareGraceSeconds", 1.5f,
+        SpareGraceSeconds = cfg.Bind(SectionCancel, "SpareGraceSeconds", Protocol.DefaultGraceSeconds,
             new ConfigDescription(
                 "After every spare (with any spare key), your own hits on the spared target (and those of your minions) do no damage " +
                 "for this many seconds. It catches the swing that follows a spare with LMB (AllowPrimaryAttackCancel) and hasty hits right " +

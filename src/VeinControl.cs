@@ -616,7 +616,7 @@ internal static class FeedHudLabels
             // The left margin of -400 lets the right-aligned modifier run left of the box. For the
             // right margin, with a box of 60 and an icon of 40: 60 - 10 + 4 = 54, which ends the
             // text 4 units left of the icon.
-            _margin.Apply(new Vector4(-400f, 0f, circle - (circle - icon) / 2f + 4f, 0f));
+            _margin.Apply(new Vector4(-400f, 0f, circle - (circle - icon) / 2f + ModifierGap, 0f));
             // The icon needs no shrink, so any earlier shrink is undone.
             _size.Restore();
 
@@ -715,7 +715,7 @@ internal static class FeedHudLabels
             _rightMargin = offset;
             // Pushes the modifier clear of the circle. With an icon of 40 and a key 20 wide: 20 +
             // 4 - 10 = 14.
-            _keyGap = Math.Max(0f, circle / 2f + 4f - width / 2f);
+            _keyGap = Math.Max(0f, circle / 2f + ModifierGap - width / 2f);
 
             Rect r = text.rectTransform.rect;
             VeinControlConfig.Diag($"prompt calibration '{name}': text box x {Util.F(r.xMin)}..{Util.F(r.xMax)}, key glyphs x {Util.F(glyphs.min.x)}..{Util.F(glyphs.max.x)}, " +
@@ -726,7 +726,7 @@ internal static class FeedHudLabels
             Util.LogExceptionOnce("FeedHudLabels.Calibrate", e);
             // Fallback when measurement throws: no shift and a 4-unit gap.
             _rightMargin = 0f;
-            _keyGap = 4f;
+            _keyGap = ModifierGap;
         }
     }
 

@@ -603,8 +603,8 @@ internal static class FeedHudLabels
         string mod = KeyVisuals.ModifierText(key.Modifier.Value);
         // Empty when there is no modifier, so the icon path shows no text.
         string modIcon = mod == null ? "" : $"<color=#{NameColorHex(hud)}>{mod} +</color>";
-        // circle is the prompt text box width, icon the key image width.
-        float circle = text.rectTransform.rect.width;
+        // box is the prompt text box width, icon the key image width.
+        float box = text.rectTransform.rect.width;
         float icon = image.rectTransform.rect.width;
         string shape;
 
@@ -616,7 +616,7 @@ internal static class FeedHudLabels
             // The left margin of -400 lets the right-aligned modifier run left of the box. For the
             // right margin, with a box of 60 and an icon of 40: 60 - 10 + 4 = 54, which ends the
             // text 4 units left of the icon.
-            _margin.Apply(new Vector4(-400f, 0f, circle - (circle - icon) / 2f + ModifierGap, 0f));
+            _margin.Apply(new Vector4(-400f, 0f, box - (box - icon) / 2f + ModifierGap, 0f));
             // The icon needs no shrink, so any earlier shrink is undone.
             _size.Restore();
 
@@ -637,10 +637,10 @@ internal static class FeedHudLabels
             float vanilla = text.fontSize;
             Vector4 vanillaMargin = text.margin;
             // Only positive margins are subtracted from the preferred width.
-            float center = text.GetPreferredValues(label).x - Math.Max(0f, vanillaMargin.x) - Math.Max(0f, vanillaMargin.z);
+            float width = text.GetPreferredValues(label).x - Math.Max(0f, vanillaMargin.x) - Math.Max(0f, vanillaMargin.z);
             // Scales by box/width. With vanilla 24, box 60 and width 90, the size is 24 × 60 / 90
             // = 16. It never goes below 12.
-            float size = center > circle && center > 0f ? Math.Max(MinFontSize, vanilla * circle / center) : vanilla;
+            float size = width > box && width > 0f ? Math.Max(MinFontSize, vanilla * box / width) : vanilla;
             if (mod == null)
             {
                 _str.Apply(label);

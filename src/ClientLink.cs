@@ -14,12 +14,12 @@ internal static class ClientLink
     /// <summary>Interval of the settings check in frames.</summary>
     private const int CheckIntervalFrames = 30;
 
-    /// <summary>Whether the server answered the setup this session.</summary>
-    private static ulong _greetedWorld;
     /// <summary>
     /// The greeting is tied to World.SequenceNumber, so in a new world ServerPresent stays false
     /// until a new greeting arrives.
     /// </summary>
+    private static ulong _greetedWorld;
+    /// <summary>Whether the server answered the setup this session.</summary>
     private static bool _greeted;
     private static bool _serverSpare;
 

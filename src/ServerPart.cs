@@ -144,10 +144,7 @@ internal static class ServerPart
                 TrySpare(sys.World, em, character, user.Grace);
 
             if (!Util.Has(all, remove)) continue;
-            s.InputsDown &= ~remove;
-            s.InputsPressed &= ~remove;
-            s.InputsUp &= ~remove;
-            input.State = s;
+            input.State = new InputEdit { Remove = remove }.Apply(s);
             em.SetComponentData(character, input);
         }
     }
